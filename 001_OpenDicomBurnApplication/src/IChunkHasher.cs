@@ -1,0 +1,9 @@
+namespace OpenDicomBurn.Application;
+
+public interface IChunkHasher
+{
+    /// <summary>
+    /// Takes a file path rather than a buffer.
+    /// </summary>
+    Task<string> ComputeSha256Async(string path, CancellationToken cancellationToken);
+}
