@@ -174,9 +174,9 @@ public sealed class MediaExportService {
         string stagingDirectory = Path.Combine(Path.GetTempPath(), "OpenDicomBurnMediaStaging", Guid.NewGuid().ToString("N"));
         try {
             phaseProgress?.Report($"Preparing {sourceFiles.Count} {(sourceFiles.Count == 1 ? "file" : "files")}...");
-            // The builder runs with includeViewer always set to true, regardless of whether a
-            // player folder is given.
-            await _mediaSetBuilder.BuildAsync(sourceFiles, stagingDirectory, includeViewer: true, cancellationToken).ConfigureAwait(false);
+            // Every instance on the medium is transcoded to Explicit VR Little Endian, whether or
+            // not a player folder is given.
+            await _mediaSetBuilder.BuildAsync(sourceFiles, stagingDirectory, transcodeToExplicitVrLittleEndian: true, cancellationToken).ConfigureAwait(false);
 
             // A player path that does not exist is silently skipped, so the export succeeds
             // without a viewer rather than failing.
