@@ -54,7 +54,7 @@ public sealed class MediaExportService {
     /// study).
     /// </param>
     /// <returns>A <see cref="DiscBurnResult" /> recording success/failure and how many files were verified.</returns>
-    public Task<DiscBurnResult> BurnIsoAsync(string studyInstanceUid, string isoOutputPath, CancellationToken cancellationToken, string? playerFolderPath = null) {
+    public Task<DiscBurnResult> BurnIsoAsync(string studyInstanceUid, string isoOutputPath, CancellationToken cancellationToken = default, string? playerFolderPath = null) {
         return BurnIsoAsync([studyInstanceUid], isoOutputPath, cancellationToken, playerFolderPath);
     }
 
@@ -69,7 +69,7 @@ public sealed class MediaExportService {
     /// study).
     /// </param>
     /// <returns>A <see cref="DiscBurnResult" /> recording success/failure and how many files were copied.</returns>
-    public Task<DiscBurnResult> CopyToFolderAsync(string studyInstanceUid, string destinationDirectory, CancellationToken cancellationToken, string? playerFolderPath = null) {
+    public Task<DiscBurnResult> CopyToFolderAsync(string studyInstanceUid, string destinationDirectory, CancellationToken cancellationToken = default, string? playerFolderPath = null) {
         return CopyToFolderAsync([studyInstanceUid], destinationDirectory, cancellationToken, playerFolderPath);
     }
 
@@ -87,7 +87,7 @@ public sealed class MediaExportService {
     /// Optional coarse sub-phase progress text (e.g. staging, burning, reading back for validation).
     /// </param>
     /// <returns>A <see cref="DiscBurnResult" /> recording success/failure and how many files were verified.</returns>
-    public Task<DiscBurnResult> BurnToDiscAsync(string studyInstanceUid, string recorderUniqueId, CancellationToken cancellationToken, string? playerFolderPath = null, IProgress<string>? phaseProgress = null) {
+    public Task<DiscBurnResult> BurnToDiscAsync(string studyInstanceUid, string recorderUniqueId, CancellationToken cancellationToken = default, string? playerFolderPath = null, IProgress<string>? phaseProgress = null) {
         return BurnToDiscAsync([studyInstanceUid], recorderUniqueId, cancellationToken, playerFolderPath, phaseProgress);
     }
 
@@ -102,7 +102,7 @@ public sealed class MediaExportService {
     /// studies).
     /// </param>
     /// <returns>A <see cref="DiscBurnResult" /> recording success/failure and how many files were verified.</returns>
-    public Task<DiscBurnResult> BurnIsoAsync(IReadOnlyList<string> studyInstanceUids, string isoOutputPath, CancellationToken cancellationToken, string? playerFolderPath = null) {
+    public Task<DiscBurnResult> BurnIsoAsync(IReadOnlyList<string> studyInstanceUids, string isoOutputPath, CancellationToken cancellationToken = default, string? playerFolderPath = null) {
         // All three export targets share one staging flow and differ only in the delegate that
         // consumes the staging folder.
         return StageThenAsync(studyInstanceUids, (staging) => _discBurner.BurnAsync(staging, isoOutputPath, cancellationToken), cancellationToken, playerFolderPath);
@@ -120,7 +120,7 @@ public sealed class MediaExportService {
     /// studies).
     /// </param>
     /// <returns>A <see cref="DiscBurnResult" /> recording success/failure and how many files were copied.</returns>
-    public Task<DiscBurnResult> CopyToFolderAsync(IReadOnlyList<string> studyInstanceUids, string destinationDirectory, CancellationToken cancellationToken, string? playerFolderPath = null) {
+    public Task<DiscBurnResult> CopyToFolderAsync(IReadOnlyList<string> studyInstanceUids, string destinationDirectory, CancellationToken cancellationToken = default, string? playerFolderPath = null) {
         return StageThenAsync(studyInstanceUids, (staging) => _folderCopier.CopyAsync(staging, destinationDirectory, cancellationToken), cancellationToken, playerFolderPath);
     }
 
@@ -139,7 +139,7 @@ public sealed class MediaExportService {
     /// Optional coarse sub-phase progress text (e.g. staging, burning, reading back for validation).
     /// </param>
     /// <returns>A <see cref="DiscBurnResult" /> recording success/failure and how many files were verified.</returns>
-    public Task<DiscBurnResult> BurnToDiscAsync(IReadOnlyList<string> studyInstanceUids, string recorderUniqueId, CancellationToken cancellationToken, string? playerFolderPath = null, IProgress<string>? phaseProgress = null) {
+    public Task<DiscBurnResult> BurnToDiscAsync(IReadOnlyList<string> studyInstanceUids, string recorderUniqueId, CancellationToken cancellationToken = default, string? playerFolderPath = null, IProgress<string>? phaseProgress = null) {
         // A missing optical burner is only reported after staging has run, so the studies are
         // still located and staged before the failure is returned.
         return StageThenAsync(studyInstanceUids, (staging) => _opticalBurner is null

@@ -18,8 +18,9 @@ public partial class App : System.Windows.Application
         if (e.Args.Contains("--selftest"))
         {
             // Exits before base.OnStartup, so self-test mode never builds the view model or shows
-            // a window. The task's result becomes the process exit code.
-            Environment.Exit(RunSelfTestAsync().GetAwaiter().GetResult());
+            // a window. The task's result becomes the process exit code. It runs on the thread
+            // pool: blocking the UI thread on awaits that resume on it would never finish.
+            Environment.Exit(Task.Run(RunSelfTestAsync).GetAwaiter().GetResult());
             return;
         }
 

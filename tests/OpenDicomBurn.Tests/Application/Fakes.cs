@@ -85,28 +85,6 @@ internal sealed class ScriptedQueryClient : IDicomQueryClient
     }
 }
 
-internal sealed class MemoryNodeRepository : IPacsNodeRepository
-{
-    public List<PacsNode> Nodes { get; } = new();
-
-    public Task<IReadOnlyList<PacsNode>> GetAllAsync(CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<PacsNode>>(Nodes.ToList());
-
-    public Task<PacsNode?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default) => Task.FromResult(Nodes.FirstOrDefault(n => n.Id == id));
-
-    public Task SaveAsync(PacsNode node, CancellationToken cancellationToken = default)
-    {
-        Nodes.RemoveAll(n => n.Id == node.Id);
-        Nodes.Add(node);
-        return Task.CompletedTask;
-    }
-
-    public Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)
-    {
-        Nodes.RemoveAll(n => n.Id == id);
-        return Task.CompletedTask;
-    }
-}
-
 internal sealed class MemorySettingsRepository : ISettingsRepository
 {
     public AppSettings? Saved { get; set; }

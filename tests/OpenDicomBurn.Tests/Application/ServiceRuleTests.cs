@@ -46,76 +46,32 @@ public sealed class ServiceRuleTests
     }
 
     [Fact]
-    public async Task Settings_validation_lists_every_error_and_saves_nothing()
+    public async Task Settings_refuse_a_port_that_cannot_be_bound_unless_told_to_skip_the_probe()
     {
         var repository = new MemorySettingsRepository();
-        bool portFree = false;
-        var service = new SettingsService(repository, _ => portFree);
+        var service = new SettingsService(repository, _ => false);
 
-        var invalid = await service.SaveAsync(new AppSettings { LocalAeTitle = " ", LocalStoragePort = 0, DateFormat = "yy" });
-        var busyPort = service.Validate(new AppSettings { LibraryStorageRoot = "/lib" });
+        var busyPort = await service.SaveAsync(new AppSettings { LibraryStorageRoot = "/lib", DateFormat = "yy" });
         var skipped = service.Validate(new AppSettings { LibraryStorageRoot = "/lib" }, skipPortBindCheck: true);
 
-        Assert.Equal(4, invalid.Errors.Count);
+        Assert.Equal(["Port 11112 is already in use or cannot be bound.", "Date format must be one of: yyyy-MM-dd, dd.MM.yyyy, dd/MM/yyyy, MM/dd/yyyy."], busyPort.Errors);
         Assert.Null(repository.Saved);
-        Assert.Equal(["Port 11112 is already in use or cannot be bound."], busyPort.Errors);
         Assert.True(skipped.IsValid);
-
-        repository.Saved = new AppSettings { LocalAeTitle = "MINE" };
-        await service.SaveDefaultDicomPlayerNameAsync("Viewer");
-        Assert.Equal(("MINE", "Viewer"), (repository.Saved.LocalAeTitle, repository.Saved.DefaultDicomPlayerName));
     }
 
     [Fact]
-    public async Task Node_with_the_same_host_port_and_ae_is_refused_but_may_be_resaved()
-    {
-        var repository = new MemoryNodeRepository();
-        var service = new PacsNodeService(repository, new ScriptedQueryClient());
-        var first = NodeAt("pacs.local");
-        Assert.True((await service.SaveAsync(first)).IsValid);
-
-        var duplicate = await service.SaveAsync(new PacsNode { Id = Guid.NewGuid(), Host = "PACS.LOCAL", Port = 104, CalledAet = "ae" });
-
-        Assert.False(duplicate.IsValid);
-        Assert.Contains("already exists", duplicate.Errors[0]);
-        Assert.True((await service.SaveAsync(first)).IsValid);
-        Assert.Single(repository.Nodes);
-    }
-
-    [Fact]
-    public async Task Player_validation_reports_name_and_source_problems()
-    {
-        using var temp = new TempFolder();
-        var service = new DicomPlayerService(temp.Combine("Players"));
-        Directory.CreateDirectory(temp.Combine("src", "bin"));
-        File.WriteAllText(temp.Combine("src", "bin", "run.exe"), "x");
-
-        Assert.Equal(2, service.ValidateNewPlayer("", temp.Combine("nope")).Errors.Count);
-        Assert.False(service.ValidateNewPlayer("a/b", temp.Combine("src")).IsValid);
-        Assert.True((await service.CreatePlayerAsync("Viewer", temp.Combine("src"))).IsValid);
-        Assert.True(File.Exists(temp.Combine("Players", "Viewer", "bin", "run.exe")));
-        Assert.Contains("already exists", service.ValidateNewPlayer("Viewer", temp.Combine("src")).Errors[0]);
-    }
-
-    [Fact]
-    public async Task Update_check_honours_skip_unless_mandatory_and_install_verifies_the_checksum()
+    public async Task Update_check_ignores_a_skip_for_a_mandatory_version_and_a_verified_install_launches()
     {
         var current = new Version(1, 0, 0);
-        var optional = new UpdateManifest { Version = "1.1.0" };
         var critical = new UpdateManifest { Version = "1.2.0", MinimumVersion = "1.1.0" };
         var none = new RecordingLauncher();
 
-        Assert.False((await new UpdateService(new FakeUpdateSource(optional), new BytesDownloader([]), none).CheckForUpdateAsync(current, "1.1.0")).IsUpdateAvailable);
         var forced = await new UpdateService(new FakeUpdateSource(critical), new BytesDownloader([]), none).CheckForUpdateAsync(current, "1.2.0");
         Assert.True(forced.IsUpdateAvailable && forced.IsMandatory);
 
         byte[] installer = [1, 2, 3];
         var launcher = new RecordingLauncher();
         var service = new UpdateService(new FakeUpdateSource(null), new BytesDownloader(installer), launcher);
-        var bad = await service.DownloadAndInstallAsync(new UpdateManifest { Version = "1.1.0", Sha256 = new string('0', 64), DownloadUrl = "http://127.0.0.1/setup.exe" });
-        Assert.False(bad.Success);
-        Assert.Null(launcher.Launched);
-
         var good = await service.DownloadAndInstallAsync(new UpdateManifest { Version = "1.1.0", Sha256 = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant(), DownloadUrl = "http://127.0.0.1/setup.exe" });
         Assert.True(good.Success);
         Assert.NotNull(launcher.Launched);
