@@ -48,14 +48,11 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     internal static readonly DicomTag Priority = Define(0x0000, 0x0700, "US");
     internal static readonly DicomTag CommandDataSetType = Define(0x0000, 0x0800, "US");
     internal static readonly DicomTag Status = Define(0x0000, 0x0900, "US");
-    internal static readonly DicomTag ErrorComment = Define(0x0000, 0x0902, "LO");
     internal static readonly DicomTag AffectedSOPInstanceUID = Define(0x0000, 0x1000, "UI");
     internal static readonly DicomTag NumberOfRemainingSuboperations = Define(0x0000, 0x1020, "US");
     internal static readonly DicomTag NumberOfCompletedSuboperations = Define(0x0000, 0x1021, "US");
     internal static readonly DicomTag NumberOfFailedSuboperations = Define(0x0000, 0x1022, "US");
     internal static readonly DicomTag NumberOfWarningSuboperations = Define(0x0000, 0x1023, "US");
-    internal static readonly DicomTag MoveOriginatorApplicationEntityTitle = Define(0x0000, 0x1030, "AE");
-    internal static readonly DicomTag MoveOriginatorMessageID = Define(0x0000, 0x1031, "US");
 
     // File meta information (PS3.10).
     internal static readonly DicomTag FileMetaInformationGroupLength = Define(0x0002, 0x0000, "UL");
@@ -65,7 +62,6 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     internal static readonly DicomTag TransferSyntaxUID = Define(0x0002, 0x0010, "UI");
     internal static readonly DicomTag ImplementationClassUID = Define(0x0002, 0x0012, "UI");
     internal static readonly DicomTag ImplementationVersionName = Define(0x0002, 0x0013, "SH");
-    internal static readonly DicomTag SourceApplicationEntityTitle = Define(0x0002, 0x0016, "AE");
 
     // Directory (PS3.3 F.5).
     internal static readonly DicomTag FileSetID = Define(0x0004, 0x1130, "CS");
@@ -83,12 +79,9 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     internal static readonly DicomTag ReferencedTransferSyntaxUIDInFile = Define(0x0004, 0x1512, "UI");
 
     // Patient, study, series and instance attributes.
-    internal static readonly DicomTag SpecificCharacterSet = Define(0x0008, 0x0005, "CS");
-    internal static readonly DicomTag ImageType = Define(0x0008, 0x0008, "CS");
     internal static readonly DicomTag SOPClassUID = Define(0x0008, 0x0016, "UI");
     public static readonly DicomTag SOPInstanceUID = Define(0x0008, 0x0018, "UI");
     public static readonly DicomTag StudyDate = Define(0x0008, 0x0020, "DA");
-    internal static readonly DicomTag SeriesDate = Define(0x0008, 0x0021, "DA");
     internal static readonly DicomTag StudyTime = Define(0x0008, 0x0030, "TM");
     public static readonly DicomTag AccessionNumber = Define(0x0008, 0x0050, "SH");
     internal static readonly DicomTag QueryRetrieveLevel = Define(0x0008, 0x0052, "CS");
@@ -116,18 +109,12 @@ public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     internal static readonly DicomTag SamplesPerPixel = Define(0x0028, 0x0002, "US");
     internal static readonly DicomTag PhotometricInterpretation = Define(0x0028, 0x0004, "CS");
     internal static readonly DicomTag PlanarConfiguration = Define(0x0028, 0x0006, "US");
-    internal static readonly DicomTag NumberOfFrames = Define(0x0028, 0x0008, "IS");
     internal static readonly DicomTag Rows = Define(0x0028, 0x0010, "US");
     internal static readonly DicomTag Columns = Define(0x0028, 0x0011, "US");
-    internal static readonly DicomTag PixelSpacing = Define(0x0028, 0x0030, "DS");
     internal static readonly DicomTag BitsAllocated = Define(0x0028, 0x0100, "US");
     internal static readonly DicomTag BitsStored = Define(0x0028, 0x0101, "US");
     internal static readonly DicomTag HighBit = Define(0x0028, 0x0102, "US");
     internal static readonly DicomTag PixelRepresentation = Define(0x0028, 0x0103, "US");
-    internal static readonly DicomTag WindowCenter = Define(0x0028, 0x1050, "DS");
-    internal static readonly DicomTag WindowWidth = Define(0x0028, 0x1051, "DS");
-    internal static readonly DicomTag RescaleIntercept = Define(0x0028, 0x1052, "DS");
-    internal static readonly DicomTag RescaleSlope = Define(0x0028, 0x1053, "DS");
     internal static readonly DicomTag PixelData = Define(0x7FE0, 0x0010, "OW");
 
     // Item delimitation (PS3.5 7.5).

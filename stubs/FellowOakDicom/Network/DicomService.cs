@@ -64,12 +64,9 @@ public abstract class DicomService
     {
         _stream = stream;
         _link = new DicomLink(stream.AsStream());
-        Logger = logger;
     }
 
     public object? UserState { get; set; }
-
-    protected ILogger Logger { get; }
 
     protected Task SendAssociationAcceptAsync(DicomAssociation association)
     {
