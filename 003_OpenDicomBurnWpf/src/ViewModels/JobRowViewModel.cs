@@ -49,6 +49,13 @@ public sealed partial class JobRowViewModel : ObservableObject
 
     public void ReportProgress(RetrieveProgress progress)
     {
+        // Progress arrives on the thread pool and can run after the job has finished; such a late
+        // report must not overwrite the final status.
+        if (handle.Completion.IsCompleted)
+        {
+            return;
+        }
+
         int total = progress.Completed + progress.Remaining;
         // Failed images are not counted in the total, so 30 completed and 10 remaining give 75%.
         // The clamp keeps the bar within 0 to 100, and a zero total shows 0% with no counts.
