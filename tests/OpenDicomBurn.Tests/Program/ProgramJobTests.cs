@@ -78,7 +78,7 @@ public sealed class ProgramJobTests(ProgramFixture program)
         study.IsSelected = true;
         main.Query.RetrieveCommand.Execute(null);
         var row = main.Jobs.Jobs[0];
-        await WaitUntilAsync(() => row.Status.StartsWith("Completed"), "the retrieve, last status: " + row.Status);
+        await WaitUntilAsync(() => row.Status.StartsWith("Completed"), "the retrieve");
     }
 
     [Fact]
@@ -191,7 +191,7 @@ public sealed class ProgramJobTests(ProgramFixture program)
         main.Jobs.EnqueueRetrieveAndCopyToUsb(node.ToDomain(), node.DisplayName, PacsFixture.StudyB, output.Combine("usb"), playerFolderPath: output.Combine("player"));
         var usbRow = main.Jobs.Jobs[0];
 
-        await WaitUntilAsync(() => isoRows.All(r => r.Status.Contains("Completed & verified")) && usbRow.Status.Contains("Completed & verified"), "both exports: " + string.Join(" | ", isoRows.Select(r => r.Status)) + " | " + usbRow.Status);
+        await WaitUntilAsync(() => isoRows.All(r => r.Status.Contains("Completed & verified")) && usbRow.Status.Contains("Completed & verified"), "both exports");
         Assert.All(isoRows, r => Assert.EndsWith("Completed & verified (4 files total).", r.Status));
         Assert.True(File.Exists(output.Combine("both.iso")));
         Assert.Equal("Retrieved (1 image) -> Completed & verified (3 files).", usbRow.Status);
