@@ -88,10 +88,24 @@ public sealed class RetrieveAndQueueTests
 
         var handles = Enumerable.Range(0, 3).Select(_ => queue.Enqueue(work)).ToList();
         var skipped = queue.Enqueue(work);
-        Assert.True(queue.Cancel(skipped.Id));
-        await Task.Delay(200);
-        Assert.Equal(2, Volatile.Read(ref running));
-        release.SetResult();
+        try
+        {
+            Assert.True(queue.Cancel(skipped.Id));
+            for (int i = 0; i < 200 && Volatile.Read(ref started) < 2; i++)
+            {
+                await Task.Delay(20);
+            }
+
+            // Time for a third job to start, were the queue to let it.
+            await Task.Delay(100);
+            Assert.Equal(2, Volatile.Read(ref started));
+        }
+        finally
+        {
+            // Released on every path, or disposing the queue would wait for the blocked jobs forever.
+            release.TrySetResult();
+        }
+
         await Task.WhenAll(handles.Select(h => h.Completion));
 
         Assert.Equal(2, peak);
