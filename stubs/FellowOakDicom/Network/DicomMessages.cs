@@ -209,11 +209,16 @@ public sealed class DicomCGetResponse : DicomRetrieveResponse
 /// <summary>An incoming C-STORE request: the instance as a file, in the syntax it arrived in.</summary>
 public sealed class DicomCStoreRequest
 {
-    internal DicomCStoreRequest(DicomDataset command, DicomFile file)
+    /// <summary>The request a received C-STORE message carries, its data set decoded in the context's syntax.</summary>
+    internal DicomCStoreRequest(DimseMessage message, DicomTransferSyntax syntax)
     {
-        Command = command;
-        File = file;
-        SOPInstanceUID = new DicomUID(command.GetString(DicomTag.AffectedSOPInstanceUID));
+        Command = message.Command;
+        var dataset = DicomFile.DecodeDataset(message.Data ?? [], 0, syntax, out byte[]? opaque);
+        var meta = new DicomDataset();
+        meta.AddOrUpdate(DicomTag.MediaStorageSOPClassUID, Command.GetString(DicomTag.AffectedSOPClassUID));
+        meta.AddOrUpdate(DicomTag.MediaStorageSOPInstanceUID, Command.GetString(DicomTag.AffectedSOPInstanceUID));
+        File = new DicomFile(dataset, meta, opaque);
+        SOPInstanceUID = new DicomUID(Command.GetString(DicomTag.AffectedSOPInstanceUID));
     }
 
     public DicomFile File { get; }

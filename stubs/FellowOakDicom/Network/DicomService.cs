@@ -134,11 +134,7 @@ public abstract class DicomService
         {
             var context = _association!.PresentationContexts.First(c => c.ID == message.PresentationContextId);
             var syntax = context.AcceptedTransferSyntax ?? DicomTransferSyntax.ImplicitVRLittleEndian;
-            var dataset = DicomFile.DecodeDataset(message.Data, 0, syntax, out byte[]? opaque);
-            var meta = new DicomDataset();
-            meta.AddOrUpdate(DicomTag.MediaStorageSOPClassUID, command.GetString(DicomTag.AffectedSOPClassUID));
-            meta.AddOrUpdate(DicomTag.MediaStorageSOPInstanceUID, command.GetString(DicomTag.AffectedSOPInstanceUID));
-            var request = new DicomCStoreRequest(command, new DicomFile(dataset, meta, opaque));
+            var request = new DicomCStoreRequest(message, syntax);
             try
             {
                 return await store.OnCStoreRequestAsync(request).ConfigureAwait(false);
@@ -154,17 +150,12 @@ public abstract class DicomService
     }
 
     private sealed class UnsupportedResponse(DicomDataset request)
-        : DicomResponse(DicomStatus.UnrecognizedOperation, null, Build(request))
+        : DicomResponse(DicomStatus.UnrecognizedOperation, null, ResponseCommand(
+            request.GetString(DicomTag.AffectedSOPClassUID),
+            request.GetUShort(DicomTag.CommandField) ?? 0,
+            request.GetUShort(DicomTag.MessageID) ?? 0,
+            DicomStatus.UnrecognizedOperation))
     {
-        private static DicomDataset Build(DicomDataset request)
-        {
-            var command = new DicomDataset();
-            command.AddOrUpdate(DicomTag.AffectedSOPClassUID, request.GetString(DicomTag.AffectedSOPClassUID));
-            command.SetUShort(DicomTag.CommandField, (ushort)((request.GetUShort(DicomTag.CommandField) ?? 0) | 0x8000));
-            command.SetUShort(DicomTag.MessageIDBeingRespondedTo, request.GetUShort(DicomTag.MessageID) ?? 0);
-            command.SetUShort(DicomTag.Status, DicomStatus.UnrecognizedOperation.Code);
-            return command;
-        }
     }
 }
 

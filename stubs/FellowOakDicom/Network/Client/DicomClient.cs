@@ -164,11 +164,7 @@ internal sealed class DicomClient(string host, int port, ITlsInitiator? tls, str
 
     private async Task AnswerStoreAsync(DicomLink link, DimseMessage message, DicomTransferSyntax syntax, CancellationToken cancellationToken)
     {
-        var dataset = DicomFile.DecodeDataset(message.Data ?? [], 0, syntax, out byte[]? opaque);
-        var meta = new DicomDataset();
-        meta.AddOrUpdate(DicomTag.MediaStorageSOPClassUID, message.Command.GetString(DicomTag.AffectedSOPClassUID));
-        meta.AddOrUpdate(DicomTag.MediaStorageSOPInstanceUID, message.Command.GetString(DicomTag.AffectedSOPInstanceUID));
-        var request = new DicomCStoreRequest(message.Command, new DicomFile(dataset, meta, opaque));
+        var request = new DicomCStoreRequest(message, syntax);
         DicomCStoreResponse response;
         try
         {
