@@ -9,9 +9,6 @@ public sealed partial class SettingsViewModel : ObservableObject
 {
     private readonly SettingsService _settingsService;
 
-    /// <summary>The settings as loaded; a save copies the fields onto it, so other fields keep their values.</summary>
-    private AppSettings _loaded = new();
-
     /// <summary>The port the program's own Store SCP was started on.</summary>
     private int _loadedPort;
 
@@ -36,12 +33,12 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        _loaded = await _settingsService.LoadAsync();
-        _loadedPort = _loaded.LocalStoragePort;
-        LocalAeTitle = _loaded.LocalAeTitle;
-        LocalStoragePort = _loaded.LocalStoragePort;
-        LibraryStorageRoot = _loaded.LibraryStorageRoot;
-        DateFormat = _loaded.DateFormat;
+        var loaded = await _settingsService.LoadAsync();
+        _loadedPort = loaded.LocalStoragePort;
+        LocalAeTitle = loaded.LocalAeTitle;
+        LocalStoragePort = loaded.LocalStoragePort;
+        LibraryStorageRoot = loaded.LibraryStorageRoot;
+        DateFormat = loaded.DateFormat;
     }
 
     [RelayCommand]
@@ -49,11 +46,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         // The program's own Store SCP holds the loaded port, so only a changed port is probed.
         bool samePort = LocalStoragePort == _loadedPort;
-        _loaded.LocalAeTitle = LocalAeTitle;
-        _loaded.LocalStoragePort = LocalStoragePort;
-        _loaded.LibraryStorageRoot = LibraryStorageRoot;
-        _loaded.DateFormat = DateFormat;
-        var result = await _settingsService.SaveAsync(_loaded, skipPortBindCheck: samePort);
+        // The current settings are read again, so fields saved since startup, such as the default
+        // player or a skipped update, keep their values.
+        var settings = await _settingsService.LoadAsync();
+        settings.LocalAeTitle = LocalAeTitle;
+        settings.LocalStoragePort = LocalStoragePort;
+        settings.LibraryStorageRoot = LibraryStorageRoot;
+        settings.DateFormat = DateFormat;
+        var result = await _settingsService.SaveAsync(settings, skipPortBindCheck: samePort);
         ValidationMessage = result.IsValid
             ? "Settings saved. The changes apply the next time the program starts."
             : string.Join(Environment.NewLine, result.Errors);

@@ -241,7 +241,7 @@ public sealed class ProgramJobTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task Settings_list_every_error_and_persist_a_valid_save()
+    public async Task Settings_list_every_error_and_persist_a_valid_save_keeping_other_fields()
     {
         var main = await StartAsync();
         Assert.Equal(Pacs.StoreScpPort, main.Settings.LocalStoragePort);
@@ -250,13 +250,16 @@ public sealed class ProgramJobTests(ProgramFixture program)
         await main.Settings.SaveCommand.ExecuteAsync(null);
         Assert.Equal(3, main.Settings.ValidationMessage!.Split(Environment.NewLine).Length);
 
+        program.HttpFiles["/manifest.json"] = Encoding.UTF8.GetBytes($$"""{"version": "8.0.0", "sha256": "00", "downloadUrl": "{{program.HttpBase}}/setup.exe"}""");
+        await main.Update.CheckAsync();
+        await main.Update.SkipCommand.ExecuteAsync(null);
         using var library = new TempFolder();
         (main.Settings.LocalAeTitle, main.Settings.LocalStoragePort, main.Settings.LibraryStorageRoot, main.Settings.DateFormat) = ("ODB2", Pacs.StoreScpPort, library.Path, "dd.MM.yyyy");
         await main.Settings.SaveCommand.ExecuteAsync(null);
 
         Assert.StartsWith("Settings saved.", main.Settings.ValidationMessage);
         var saved = await new JsonSettingsRepository(Path.Combine(program.DataFolder, "settings.json")).LoadAsync();
-        Assert.Equal(("ODB2", library.Path, "dd.MM.yyyy", program.HttpBase + "/manifest.json"), (saved.LocalAeTitle, saved.LibraryStorageRoot, saved.DateFormat, saved.UpdateManifestUrl));
+        Assert.Equal(("ODB2", library.Path, "dd.MM.yyyy", program.HttpBase + "/manifest.json", "8.0.0"), (saved.LocalAeTitle, saved.LibraryStorageRoot, saved.DateFormat, saved.UpdateManifestUrl, saved.SkippedUpdateVersion));
     }
 
     [Fact]
