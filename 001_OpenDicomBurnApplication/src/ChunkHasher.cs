@@ -5,8 +5,8 @@ using OpenDicomBurn.Domain;
 namespace OpenDicomBurn.Application;
 
 /// <summary>
-/// Hashes a whole file from disk and returns SHA-256 as uppercase hex: 64 characters for the
-/// 32-byte digest.
+/// Hashes a whole file from disk, or bytes in memory, and returns SHA-256 as uppercase hex: 64
+/// characters for the 32-byte digest.
 /// </summary>
 public sealed class ChunkHasher : IChunkHasher
 {
@@ -20,6 +20,8 @@ public sealed class ChunkHasher : IChunkHasher
         var hash = await sha.ComputeHashAsync(stream, cancellationToken);
         return Convert.ToHexString(hash);
     }
+
+    public string ComputeSha256(ReadOnlySpan<byte> data) => Convert.ToHexString(SHA256.HashData(data));
 }
 /// <summary>
 /// Uploads chunks in the order they are yielded, then commits and verifies. The first failed step

@@ -38,7 +38,7 @@ public sealed class FileChunker(IChunkHasher hasher) : IFileChunker
             // Throws if the file ends before length bytes arrive, as when it shrinks mid-read.
             await stream.ReadExactlyAsync(buffer, 0, length, cancellationToken);
 
-            string sha256 = await hasher.ComputeSha256Async(job.SourcePath, cancellationToken);
+            string sha256 = hasher.ComputeSha256(buffer);
 
             yield return new FileChunk
             {

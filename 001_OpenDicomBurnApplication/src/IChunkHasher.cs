@@ -6,4 +6,9 @@ public interface IChunkHasher
     /// Takes a file path rather than a buffer.
     /// </summary>
     Task<string> ComputeSha256Async(string path, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Hashes bytes already in memory, such as one chunk's buffer.
+    /// </summary>
+    string ComputeSha256(ReadOnlySpan<byte> data);
 }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using OpenDicomBurn.Application;
 using OpenDicomBurn.Domain;
 using Xunit;
@@ -20,6 +21,8 @@ public sealed class UploadTests
         public Task<bool> UploadChunkAsync(string remotePath, FileChunk chunk, CancellationToken cancellationToken)
         {
             Calls.Add($"chunk {chunk.Index}@{chunk.Offset}:{Convert.ToHexString(chunk.Buffer)}");
+            // Each chunk carries the hash of its own bytes, not the whole file's.
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(chunk.Buffer)), chunk.Sha256);
             return Task.FromResult(chunk.Index != FailChunkIndex);
         }
 
