@@ -113,11 +113,16 @@ public sealed class DicomPlayerService {
         }
 
         string destinationDirectory = GetPlayerFolderPath(name);
-        // If the copy below throws or is cancelled, this folder stays behind partly filled, and
-        // later creations under the same name are refused as duplicates.
         Directory.CreateDirectory(destinationDirectory);
 
-        await CopyDirectoryRecursivelyAsync(sourceFolderPath, destinationDirectory, cancellationToken).ConfigureAwait(false);
+        try {
+            await CopyDirectoryRecursivelyAsync(sourceFolderPath, destinationDirectory, cancellationToken).ConfigureAwait(false);
+        } catch {
+            // A partly filled folder would list as a broken player and refuse a retry under the
+            // same name, so a failed or cancelled copy removes it.
+            Directory.Delete(destinationDirectory, recursive: true);
+            throw;
+        }
 
         return ValidationResult.Success;
     }
