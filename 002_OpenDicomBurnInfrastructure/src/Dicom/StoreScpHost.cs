@@ -27,12 +27,13 @@ public sealed class StoreScpHost : IDisposable
 
     /// <summary>
     /// Registering a study UID that is already present replaces the earlier route; the returned
-    /// handle removes the entry by UID.
+    /// handle removes its own entry only.
     /// </summary>
     public IDisposable RegisterStudy(string studyInstanceUid, string stagingDirectory, Action<string> onInstanceReceived)
     {
-        _routesByStudyUid[studyInstanceUid] = new StoreScpContext(stagingDirectory, onInstanceReceived);
-        return new Registration(_routesByStudyUid, studyInstanceUid);
+        var context = new StoreScpContext(stagingDirectory, onInstanceReceived);
+        _routesByStudyUid[studyInstanceUid] = context;
+        return new Registration(_routesByStudyUid, studyInstanceUid, context);
     }
 
     public void Dispose() => _server.Dispose();
@@ -41,15 +42,17 @@ public sealed class StoreScpHost : IDisposable
     {
         private readonly ConcurrentDictionary<string, StoreScpContext> _routes;
         private readonly string _studyInstanceUid;
-        public Registration(ConcurrentDictionary<string, StoreScpContext> routes, string studyInstanceUid)
+        private readonly StoreScpContext _context;
+        public Registration(ConcurrentDictionary<string, StoreScpContext> routes, string studyInstanceUid, StoreScpContext context)
         {
             _routes = routes;
             _studyInstanceUid = studyInstanceUid;
+            _context = context;
         }
         /// <summary>
-        /// Removes by key alone, so disposing an older handle after the same study was registered
-        /// again also drops the newer route.
+        /// Removes the entry only while it is still this handle's route, so disposing an older
+        /// handle after the same study was registered again keeps the newer route.
         /// </summary>
-        public void Dispose() => _routes.TryRemove(_studyInstanceUid, out _);
+        public void Dispose() => _routes.TryRemove(KeyValuePair.Create(_studyInstanceUid, _context));
     }
 }

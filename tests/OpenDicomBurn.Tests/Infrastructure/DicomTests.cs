@@ -70,6 +70,22 @@ public sealed class DicomTests(PacsFixture pacs)
     }
 
     [Fact]
+    public void Store_scp_keeps_the_newer_route_when_an_older_registration_of_the_same_study_ends()
+    {
+        using var older = new TempFolder();
+        using var newer = new TempFolder();
+        int port = PacsFixture.FreePort();
+        using var storeScp = new StoreScpHost(port);
+        IDisposable first = storeScp.RegisterStudy(PacsFixture.StudyA, older.Path, _ => { });
+        using var second = storeScp.RegisterStudy(PacsFixture.StudyA, newer.Path, _ => { });
+        first.Dispose();
+
+        PacsFixture.Run("storescu", $"-aec OPENDICOMBURN 127.0.0.1 {port} {pacs.SourceFiles[0]}", check: false);
+
+        Assert.Single(Directory.GetFiles(newer.Path));
+    }
+
+    [Fact]
     public async Task Media_set_from_implicit_files_has_a_dicomdir_and_explicit_instances_with_their_values()
     {
         using var output = new TempFolder();
