@@ -73,8 +73,7 @@ public sealed class DicomDataset
     /// </summary>
     public T GetSingleValueOrDefault<T>(DicomTag tag, T defaultValue)
     {
-        string[]? values = GetValues<string>(tag);
-        if (values is null || values.Length == 0 || values[0].Length == 0)
+        if (!TryGetValues(tag, out string[] values) || values.Length == 0 || values[0].Length == 0)
         {
             return defaultValue;
         }
@@ -82,18 +81,24 @@ public sealed class DicomDataset
         return (T)Convert.ChangeType(values[0], typeof(T), CultureInfo.InvariantCulture);
     }
 
-    /// <summary>The values of a text element split on '\'; null when the element is absent.</summary>
-    public T[]? GetValues<T>(DicomTag tag)
+    /// <summary>The values of a text element split on '\'; throws when the element is absent.</summary>
+    public T[] GetValues<T>(DicomTag tag) =>
+        TryGetValues(tag, out T[] values) ? values : throw new DicomDataException($"Tag {tag} not found in data set.");
+
+    /// <summary>The values of a text element split on '\'; false when the element is absent.</summary>
+    public bool TryGetValues<T>(DicomTag tag, out T[] values)
     {
         if (!_elements.TryGetValue(tag.Key, out var element))
         {
-            return null;
+            values = [];
+            return false;
         }
 
         string text = TextEncoding.GetString(element.Value).TrimEnd(' ', '\0');
-        return text.Length == 0
+        values = text.Length == 0
             ? []
             : text.Split('\\').Select(v => (T)Convert.ChangeType(v.Trim(' ', '\0'), typeof(T), CultureInfo.InvariantCulture)).ToArray();
+        return true;
     }
 
     internal bool Contains(DicomTag tag) => _elements.ContainsKey(tag.Key);
@@ -128,3 +133,5 @@ public sealed class DicomDataset
         return copy;
     }
 }
+
+public sealed class DicomDataException(string message) : Exception(message);

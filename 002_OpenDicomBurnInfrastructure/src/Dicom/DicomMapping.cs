@@ -81,7 +81,7 @@ internal static class DicomMapping
             StudyInstanceUid = dataset.GetSingleValueOrDefault(DicomTag.StudyInstanceUID, string.Empty),
             AccessionNumber = dataset.GetSingleValueOrDefault<string>(DicomTag.AccessionNumber, null),
             StudyDate = TryParseDicomDate(dataset.GetSingleValueOrDefault(DicomTag.StudyDate, string.Empty)),
-            ModalitiesInStudy = dataset.GetValues<string>(DicomTag.ModalitiesInStudy) ?? Array.Empty<string>(),
+            ModalitiesInStudy = dataset.TryGetValues(DicomTag.ModalitiesInStudy, out string[] modalities) ? modalities : Array.Empty<string>(),
             StudyDescription = dataset.GetSingleValueOrDefault<string>(DicomTag.StudyDescription, null),
             NumberOfSeries = TryParseInt(dataset.GetSingleValueOrDefault(DicomTag.NumberOfStudyRelatedSeries, string.Empty)),
             NumberOfInstances = TryParseInt(dataset.GetSingleValueOrDefault(DicomTag.NumberOfStudyRelatedInstances, string.Empty)),

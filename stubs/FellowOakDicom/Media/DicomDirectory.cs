@@ -91,7 +91,7 @@ public sealed class DicomDirectory
         record.Dataset.AddOrUpdate(DicomTag.DirectoryRecordType, type);
         foreach (var tag in copied)
         {
-            record.Dataset.AddOrUpdate(tag, source.GetValues<string>(tag) ?? []);
+            record.Dataset.AddOrUpdate(tag, source.TryGetValues(tag, out string[] values) ? values : []);
         }
 
         if (siblings.Count > 0)
