@@ -47,7 +47,7 @@ public sealed class DicomClientAdapter : IDicomQueryClient
             stopwatch.Stop();
             return EchoResult.Failed(stopwatch.Elapsed, $"Connection to {node.Host}:{node.Port} timed out after {timeout.TotalSeconds:0.#}s.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             stopwatch.Stop();
             return EchoResult.Failed(stopwatch.Elapsed, ex.Message);
