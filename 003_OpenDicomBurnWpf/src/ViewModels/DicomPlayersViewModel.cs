@@ -64,7 +64,16 @@ public sealed partial class DicomPlayersViewModel : ObservableObject
             return;
         }
 
-        _dicomPlayerService.DeletePlayer(SelectedPlayer);
+        try
+        {
+            _dicomPlayerService.DeletePlayer(SelectedPlayer);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            // A locked or read-only file stops the delete partway; the list shows what remains.
+            ValidationMessage = $"Delete failed: {ex.Message}";
+        }
+
         SelectedPlayer = null;
         ReloadPlayers();
     }

@@ -97,10 +97,19 @@ public sealed partial class LibraryViewModel : ObservableObject
     private async Task ConfirmDeleteAsync()
     {
         // A path that is already gone is skipped without an error. The pending state is still
-        // reset and the list refreshed.
+        // reset and the list refreshed, also when a locked or read-only file stops the delete
+        // partway; the status then says why.
+        string? failure = null;
         if (_pendingDeletePath is not null && System.IO.Directory.Exists(_pendingDeletePath))
         {
-            System.IO.Directory.Delete(_pendingDeletePath, recursive: true);
+            try
+            {
+                System.IO.Directory.Delete(_pendingDeletePath, recursive: true);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+            {
+                failure = ex.Message;
+            }
         }
 
         _pendingDeletePath = null;
@@ -108,6 +117,10 @@ public sealed partial class LibraryViewModel : ObservableObject
         DeleteConfirmationVisible = false;
 
         await RefreshAsync();
+        if (failure is not null)
+        {
+            StatusText = $"Delete failed: {failure}";
+        }
     }
 
     [RelayCommand]

@@ -214,6 +214,26 @@ public sealed class ProgramJobTests(ProgramFixture program)
         await main.Library.RefreshCommand.ExecuteAsync(null);
         Assert.Contains(main.Library.Patients, p => p.Label == "SMITH^JOHN (PAT002)");
 
+        // A file that can't be removed (immutable, as root here) stops the delete: the prompt
+        // closes, the status says why and the patient stays listed.
+        var patient = main.Library.Patients.Single(p => p.Label == "SMITH^JOHN (PAT002)");
+        string locked = Directory.GetFiles(patient.DirectoryPath, "*", SearchOption.AllDirectories)[0];
+        PacsFixture.Run("chattr", $"+i {locked}");
+        try
+        {
+            main.Library.Selected = patient;
+            main.Library.DeleteCommand.Execute(null);
+            await main.Library.ConfirmDeleteCommand.ExecuteAsync(null);
+        }
+        finally
+        {
+            PacsFixture.Run("chattr", $"-i {locked}");
+        }
+
+        Assert.False(main.Library.DeleteConfirmationVisible);
+        Assert.StartsWith("Delete failed: ", main.Library.StatusText);
+        Assert.Contains(main.Library.Patients, p => p.Label == "SMITH^JOHN (PAT002)");
+
         main.Library.Selected = main.Library.Patients.Single(p => p.Label == "SMITH^JOHN (PAT002)");
         main.Library.DeleteCommand.Execute(null);
         await main.Library.ConfirmDeleteCommand.ExecuteAsync(null);
@@ -281,6 +301,22 @@ public sealed class ProgramJobTests(ProgramFixture program)
         var settings = new JsonSettingsRepository(Path.Combine(program.DataFolder, "settings.json"));
         await WaitUntilAsync(() => settings.LoadAsync().Result.DefaultDicomPlayerName == "Viewer", "the default player to be saved");
         Assert.Equal(Pacs.StoreScpPort, (await settings.LoadAsync()).LocalStoragePort);
+
+        // A player file that can't be removed stops the delete with a message, not an exception.
+        string locked = Path.Combine(program.DataFolder, "Players", "Viewer", "viewer.exe");
+        PacsFixture.Run("chattr", $"+i {locked}");
+        try
+        {
+            main.DicomPlayers.SelectedPlayer = "Viewer";
+            main.DicomPlayers.DeleteCommand.Execute(null);
+        }
+        finally
+        {
+            PacsFixture.Run("chattr", $"-i {locked}");
+        }
+
+        Assert.StartsWith("Delete failed: ", main.DicomPlayers.ValidationMessage);
+        Assert.Contains("Viewer", main.DicomPlayers.Players);
 
         main.DicomPlayers.SelectedPlayer = "Viewer";
         main.DicomPlayers.DeleteCommand.Execute(null);
