@@ -49,19 +49,20 @@ public sealed partial class NodesViewModel : ObservableObject
     [RelayCommand]
     private async Task DeleteAsync()
     {
-        if (Selected is null) return;
+        if (Selected is not { } node) return;
         // The store is deleted first, so if DeleteAsync throws, the row stays listed.
-        await _pacsNodeService.DeleteAsync(Selected.Id);
-        Nodes.Remove(Selected);
+        await _pacsNodeService.DeleteAsync(node.Id);
+        Nodes.Remove(node);
         Selected = null;
     }
 
     [RelayCommand]
     private async Task TestConnectionAsync()
     {
-        if (Selected is null) return;
-        var result = await _pacsNodeService.TestConnectionAsync(Selected.ToDomain());
+        // The tested row is kept, so a selection changed during the echo doesn't get its result.
+        if (Selected is not { } node) return;
+        var result = await _pacsNodeService.TestConnectionAsync(node.ToDomain());
         // Latency is rounded to whole milliseconds, e.g. 12.6 ms shows as "13ms".
-        Selected.StatusText = result.Success ? $"Success ({result.Latency.TotalMilliseconds:0}ms)" : $"Failed: {result.ErrorMessage}";
+        node.StatusText = result.Success ? $"Success ({result.Latency.TotalMilliseconds:0}ms)" : $"Failed: {result.ErrorMessage}";
     }
 }

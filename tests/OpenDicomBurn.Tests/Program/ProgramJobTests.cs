@@ -112,14 +112,19 @@ public sealed class ProgramJobTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task Test_connection_reports_success_with_latency()
+    public async Task Test_connection_reports_success_with_latency_on_the_tested_node()
     {
         var main = await StartAsync();
-        main.Nodes.Selected = await PacsNodeAsync(main);
+        var tested = main.Nodes.Selected = await PacsNodeAsync(main);
 
-        await main.Nodes.TestConnectionCommand.ExecuteAsync(null);
+        // Adding a node while the echo runs selects the new row; the result still lands on the
+        // tested one.
+        Task echo = main.Nodes.TestConnectionCommand.ExecuteAsync(null);
+        main.Nodes.AddCommand.Execute(null);
+        await echo;
 
-        Assert.Matches(@"^Success \(\d+ms\)$", main.Nodes.Selected.StatusText);
+        Assert.Matches(@"^Success \(\d+ms\)$", tested.StatusText);
+        Assert.Null(main.Nodes.Selected!.StatusText);
     }
 
     [Fact]
