@@ -7,8 +7,8 @@ namespace OpenDicomBurn.Application;
 
 /// <summary>
 /// Orchestrates C-FIND queries against one or more PACS nodes in parallel, guarding against
-/// unbounded queries (Req 3.3) and isolating per-node failures so one slow/failed node never
-/// blocks results from the others (Req 3.7).
+/// unbounded queries and isolating per-node failures so one slow/failed node never
+/// blocks results from the others.
 /// </summary>
 public sealed class QueryService
 {
@@ -17,7 +17,7 @@ public sealed class QueryService
 
     /// <summary>
     /// How long a single node's C-FIND is allowed to produce no <em>new</em> response before that
-    /// node is treated as unresponsive (Req 3.7 / design 0.11). The deadline is reset on every
+    /// node is treated as unresponsive. The deadline is reset on every
     /// response received, so it bounds a stall rather than the total duration — a busy PACS that
     /// just takes a while to drain a large result set is unaffected, while an unreachable or
     /// hung PACS (e.g. no TCP backlog on a reachable host, where the OS gives no connection
@@ -38,10 +38,10 @@ public sealed class QueryService
     /// <summary>
     /// Runs a query against every node in <paramref name="nodes"/> concurrently and returns one
     /// <see cref="NodeQueryResult"/> per node — successful or failed — without letting any single
-    /// node's failure abort the others (Req 3.7).
+    /// node's failure abort the others.
     /// </summary>
     /// <param name="confirmEmptyCriteria">
-    /// Must be <c>true</c> to proceed when <paramref name="criteria"/> is empty (Req 3.3); the
+    /// Must be <c>true</c> to proceed when <paramref name="criteria"/> is empty; the
     /// caller is expected to obtain explicit user confirmation before setting this.
     /// </param>
     /// <exception cref="InvalidOperationException">
@@ -74,10 +74,10 @@ public sealed class QueryService
     /// Runs the C-FIND for one node and drains the stream into a single
     /// <see cref="NodeQueryResult"/>, converting any thrown fault (network error, refused
     /// association, malformed request, or the stall timeout) into a failed result rather than
-    /// propagating it — so other nodes in the same query are unaffected (Req 3.7).
+    /// propagating it — so other nodes in the same query are unaffected.
     ///
     /// <para>
-    /// <b>Stall timeout (design 0.11).</b> A linked CTS bounds how long the node may go *between*
+    /// <b>Stall timeout.</b> A linked CTS bounds how long the node may go *between*
     /// responses, and it is re-armed once per yielded study, so it is an idle/inactivity watchdog
     /// rather than a total-duration cap: a PACS that is slow to stream a large result set is still
     /// making progress and is never cut off, whereas one that accepts a connection but never
@@ -92,7 +92,7 @@ public sealed class QueryService
         CancellationToken cancellationToken)
     {
         // Link the caller's token with a timeout token we control, so the user can still cancel the
-        // query (design 5) while a stalled per-node query can also be timed out on its own.
+        // query while a stalled per-node query can also be timed out on its own.
         var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         try
         {
@@ -103,7 +103,7 @@ public sealed class QueryService
 
             // Materialise the whole result set into a list, then hand back a single result with the
             // full study list. A "succeeded" node with an empty list is a distinct outcome from a
-            // "failed" node, but neither aborts other nodes' results (Req 4.5 / 3.7).
+            // "failed" node, but neither aborts other nodes' results.
             var studies = new List<StudyRecord>();
             try
             {
@@ -174,7 +174,7 @@ public sealed class QueryService
     }
 
     /// <summary>
-    /// Queries the series belonging to a study on a single node (Req 4.3 drill-in). Drains the
+    /// Queries the series belonging to a study on a single node (the drill-in). Drains the
     /// client's async stream into a list, consistent with the node-level query above.
     /// </summary>
     public async Task<IReadOnlyList<SeriesRecord>> QuerySeriesAsync(

@@ -11,7 +11,7 @@ namespace OpenDicomBurn.Application;
 /// Coordinates a complete retrieval for a single study: it creates a <see cref="RetrieveJob"/>,
 /// walks it through the job state machine, drives the C-MOVE / C-GET fallback strategy, and
 /// finalizes the staged instances into the library, reporting free-space issues and
-/// cancellation back on the returned job (Req 6.1–6.3, 11.1–11.4 orchestration layer).
+/// cancellation back on the returned job.
 ///
 /// Does NOT itself touch the network or the clock directly — those concerns live
 /// behind <see cref="IRetrieveClient"/>, <see cref="ILibraryFinalizer"/>, and
@@ -27,7 +27,7 @@ public sealed class RetrieveService
     private readonly ILogger<RetrieveService> _logger;
 
     /// <summary>
-    /// Defensive backstop timeout for a single retrieve (Req 6 — never leave a job hanging). This
+    /// Defensive backstop timeout for a single retrieve (never leave a job hanging). This
     /// guarantees a retrieve cannot stall indefinitely if the underlying layers stop ticking — it
     /// converts a hung move/get into a deterministic cancellation that runs the normal error path.
     /// The deadline is reset on every progress tick (see <see cref="TimeoutResettingProgress"/>), so
@@ -46,7 +46,7 @@ public sealed class RetrieveService
     /// for the staging subdirectory and as the free-space check target.</param>
     /// <param name="isFreeSpaceBelowWarningThreshold">Seam over
     /// <see cref="FreeSpaceChecker.IsBelowWarningThreshold(string, long)"/>; defaults to the real
-    /// check (1 GiB, the design's default threshold).</param>
+    /// check (1 GiB threshold).</param>
     /// <param name="logger">Optional logger; defaults to a null logger.</param>
     /// <param name="overallTimeout">Defensive backstop for the whole retrieve, so it can never hang
     /// past this; defaults to five minutes. The deadline is reset on each progress tick, so it
@@ -103,7 +103,7 @@ public sealed class RetrieveService
             "Retrieve job {JobId} started against node {NodeId} for study {StudyInstanceUid}.",
             job.Id, node.Id, studyInstanceUid);
 
-        // Overall timeout backstop (Req 5/6 spirit) — a defensive ceiling that guarantees a
+        // Overall timeout backstop — a defensive ceiling that guarantees a
         // retrieve can never hang indefinitely even if the underlying DICOM client stops bounding
         // itself.
         //
@@ -128,7 +128,7 @@ public sealed class RetrieveService
             // started at job creation.
             effectiveProgress = new TimeoutResettingProgress(timeoutCts, _overallTimeout, progress);
 
-            // Step 2: pre-retrieve free-space gate (Req 11.1). A job that can't even be admitted is
+            // Step 2: pre-retrieve free-space gate. A job that can't even be admitted is
             // still "failed" from the caller's perspective — Cancelled is reserved for explicit
             // cancellation, not preflight failures.
             job.TransitionTo(JobState.Running, _clock.UtcNow);
@@ -184,8 +184,8 @@ public sealed class RetrieveService
                 return job;
             }
 
-            // Step 4: verifying → finalize (integrity before completion). Per Req 6.4 a verification
-            // failure is reported as a failure on the job.
+            // Step 4: verifying → finalize (integrity before completion). A verification failure is
+            // reported as a failure on the job.
             job.TransitionTo(JobState.Verifying, _clock.UtcNow);
 
             // Finalize runs only after a successful outcome, and it shares the stall token.
@@ -237,9 +237,9 @@ public sealed class RetrieveService
         catch (Exception ex)
         {
             // Covers FinalizeAsync faults (verification failure, low disk at the
-            // destination — Req 6.4) and any non-cancellation fault that escaped the move/get
-            // attempts without being folded into the outcome. Per Req 11.4, the staged data is left
-            // in place so the user can inspect it before retrying.
+            // destination) and any non-cancellation fault that escaped the move/get
+            // attempts without being folded into the outcome. The staged data is left in place
+            // so the user can inspect it before retrying.
             job.TransitionTo(JobState.Failed, _clock.UtcNow, ex.Message);
 
             _logger.LogWarning(

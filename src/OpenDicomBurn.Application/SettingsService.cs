@@ -4,7 +4,7 @@ using OpenDicomBurn.Domain;
 namespace OpenDicomBurn.Application;
 
 /// <summary>
-/// Loads and persists <see cref="AppSettings"/> and validates them before save (Req 8.5, 8.6),
+/// Loads and persists <see cref="AppSettings"/> and validates them before save,
 /// covering defaults, persistence, and invalid-value rejection.
 /// </summary>
 public sealed class SettingsService
@@ -23,7 +23,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// Validates <paramref name="settings"/> without persisting it: non-empty LocalAE, a port in
-    /// 1–65535 that the host can actually bind (Req 8.5), a non-empty library storage root, and a
+    /// 1–65535 that the host can actually bind, a non-empty library storage root, and a
     /// supported date format.
     /// </summary>
     /// <param name="skipPortBindCheck">

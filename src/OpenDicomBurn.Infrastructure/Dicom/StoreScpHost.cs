@@ -5,7 +5,7 @@ namespace OpenDicomBurn.Infrastructure.Dicom;
 
 /// <summary>
 /// In-process DICOM StoreSCP. Remote nodes send instances here; each one is staged to the
-/// directory registered for its study. Per 72912-TDD-Sec-3.6.
+/// directory registered for its study.
 /// </summary>
 public sealed class StoreScpHost : IDisposable
 {

@@ -7,7 +7,7 @@ using OpenDicomBurn.Domain.Storage;
 namespace OpenDicomBurn.Infrastructure.Dicom;
 
 /// <summary>
-/// DICOM StoreSCP service provider. Per 72912-TDD-Sec-3.6.
+/// DICOM StoreSCP service provider.
 ///
 /// The server-wide user state is a ConcurrentDictionary keyed by StudyInstanceUID mapping to the
 /// staging directory and the callback to invoke per instance. Each incoming C-STORE MUST carry a

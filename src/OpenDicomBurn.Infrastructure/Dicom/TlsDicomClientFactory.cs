@@ -6,7 +6,7 @@ using OpenDicomBurn.Domain;
 namespace OpenDicomBurn.Infrastructure.Dicom;
 
 /// <summary>
-/// Creates an <see cref="IDicomClient"/> honoring the per-node TLS config (TDD-13 Q7).
+/// Creates an <see cref="IDicomClient"/> honoring the per-node TLS config.
 /// When TLS is enabled, the connection uses the node's server-cert verification policy
 /// and an optional mTLS client cert.
 /// </summary>
