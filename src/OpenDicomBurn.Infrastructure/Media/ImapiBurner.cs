@@ -264,24 +264,22 @@ public sealed class ImapiBurner : IOpticalBurner
     {
         // Late-bound calls wrap COM failures in TargetInvocationException, so the inner exception
         // is checked too.
-        var hr = (ex as COMException ?? ex.InnerException as COMException);
-        if (hr is null)
+        var comException = ex as COMException ?? ex.InnerException as COMException;
+        if (comException is null)
         {
             return ex.Message;
         }
 
         // The cast to uint lets the hex HRESULT literals, whose top bit is set, match the signed
         // HResult value.
-        var reason = (uint)hr.HResult switch
+        return (uint)comException.HResult switch
         {
             0x80070015 => "The device is not ready. Make sure a disc is inserted.",
             0xC0AA0202 => "Invalid media type -- insert a blank or rewritable disc.",
             0xC0AA0207 => "The disc already has data on it that would be overwritten. Erase it first (RW media) or insert a blank disc.",
             0xC0AA0212 => "The disc must be erased before it can be reused.",
             0xC0AA0402 => "No recorder found -- the burner may have been unplugged.",
-            _ => $"{hr.Message} (HRESULT 0x{(uint)hr.HResult:X8})",
+            _ => $"{comException.Message} (HRESULT 0x{(uint)comException.HResult:X8})",
         };
-
-        return reason;
     }
 }
