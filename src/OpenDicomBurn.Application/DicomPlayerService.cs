@@ -3,7 +3,7 @@
 namespace OpenDicomBurn.Application;
 
 /// <summary>
-/// Manages DICOM player top-level subfolders groupings that ship alongside every burned DICOM disc. Each player is a plain folder under a caller-provided
+/// Manages the DICOM players that ship alongside every burned DICOM disc. Each player is a plain folder under a caller-provided
 /// players-root directory; the chosen player's contents are copied next to the disc's own files (e.g. at the disc's root) at burn/copy time so a
 /// patient can open the disc without pre-installed viewer software.
 /// </summary>
